@@ -93,7 +93,7 @@ internal static class EntryPoint
                 view.CoreWebView2.Settings.IsStatusBarEnabled = false;
                 view.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
                 view.CoreWebView2.Settings.AreDevToolsEnabled = false;
-                view.CoreWebView2.NewWindowRequested += OpenExternalLink;
+                view.CoreWebView2.NewWindowRequested += OpenInSameWindow;
                 view.CoreWebView2.Navigate(AppUrl);
             }
             catch (Exception ex)
@@ -116,7 +116,7 @@ internal static class EntryPoint
             }
         }
 
-        private void OpenExternalLink(object sender, CoreWebView2NewWindowRequestedEventArgs e)
+        private void OpenInSameWindow(object sender, CoreWebView2NewWindowRequestedEventArgs e)
         {
             Uri uri;
             if (Uri.TryCreate(e.Uri, UriKind.Absolute, out uri))

@@ -46,8 +46,7 @@ internal static class EntryPoint
     [MethodImpl(MethodImplOptions.NoInlining)]
     private static void RunWebview()
     {
-        string loaderDirectory = InstallLoader();
-        CoreWebView2Environment.SetLoaderDllFolderPath(loaderDirectory);
+        CoreWebView2Environment.SetLoaderDllFolderPath(InstallLoader());
         using (WebsiteWindow window = new WebsiteWindow())
         {
             Application.Run(window);
@@ -186,8 +185,7 @@ internal static class EntryPoint
         bool mustCopy = !File.Exists(target);
         if (!mustCopy)
         {
-            FileInfo current = new FileInfo(target);
-            mustCopy = current.Length != loader.Length;
+            mustCopy = new FileInfo(target).Length != loader.Length;
         }
         if (mustCopy)
         {

@@ -180,7 +180,7 @@ internal static class EntryPoint
             "URLversEXE",
             "Loader-" + SdkVersion + "-" + architecture);
         string target = Path.Combine(directory, "WebView2Loader.dll");
-        Directory.CreateDirectory(Path.GetDirectoryName(target));
+        Directory.CreateDirectory(directory);
         byte[] loader = ReadResource("w2.loader." + architecture);
         bool mustCopy = !File.Exists(target);
         if (!mustCopy)
@@ -217,7 +217,7 @@ internal static class EntryPoint
                 }
             }
         }
-        return Path.GetDirectoryName(target);
+        return directory;
     }
 
     private static string GetProfileFolder()

@@ -226,12 +226,12 @@ internal static class EntryPoint
         using (SHA256 sha = SHA256.Create())
         {
             byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(identity));
-            string value = BitConverter.ToString(hash, 0, 12).Replace("-", "");
+            string folderName = BitConverter.ToString(hash, 0, 12).Replace("-", "");
             return Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "URLversEXE",
                 "Profils",
-                value);
+                folderName);
         }
     }
 }
